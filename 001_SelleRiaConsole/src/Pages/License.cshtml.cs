@@ -135,7 +135,7 @@ public class LicenseModel : PageModel
         {
             var (success, message) = await _repository.RegisterTrialAsync(
                 TrialName.Trim(),
-                TrialCompany.Trim(),
+                (TrialCompany ?? string.Empty).Trim(),
                 TrialEmail.Trim(),
                 cancellationToken);
 

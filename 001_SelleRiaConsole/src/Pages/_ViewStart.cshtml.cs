@@ -1,3 +1,5 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(SelleRia.Console.Pages.Pages__ViewStart), "mvc.1.0.view", "/Pages/_ViewStart.cshtml")]
+
 namespace SelleRia.Console.Pages;
 
 [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Pages/_ViewStart.cshtml")]

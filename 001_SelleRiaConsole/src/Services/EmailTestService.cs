@@ -10,13 +10,24 @@ namespace SelleRia.Console.Services;
 /// Sends a single message to check the alert SMTP settings. All four required settings are checked
 /// before any network call is made.
 /// </summary>
-public sealed class EmailTestService
+public sealed class EmailTestService : IAlertSenderService
 {
     private readonly ILogger<EmailTestService> _logger;
+    private readonly IAlertConfigurationService _alertConfigurationService;
 
-    public EmailTestService(ILogger<EmailTestService> logger)
+    public EmailTestService(ILogger<EmailTestService> logger, IAlertConfigurationService alertConfigurationService)
     {
         _logger = logger;
+        _alertConfigurationService = alertConfigurationService;
+    }
+
+    /// <summary>
+    /// Sends to the saved TestRecipientAddress with the saved settings.
+    /// </summary>
+    public async Task SendTestEmailAsync(string connectionString)
+    {
+        var configuration = await _alertConfigurationService.GetConfigurationAsync(connectionString);
+        await SendTestEmailAsync(configuration, configuration.TestRecipientAddress!, CancellationToken.None);
     }
 
     public async Task SendTestEmailAsync(AlertConfiguration configuration, string recipientEmail, CancellationToken cancellationToken)

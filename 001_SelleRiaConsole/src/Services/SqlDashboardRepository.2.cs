@@ -1,7 +1,5 @@
 namespace SelleRia.Console.Services;
 
-using SelleRia.Shared.Models;
-using SelleRia.Shared.Messaging;
 using Dapper;
 using SelleRia.Console.Models;
 using Microsoft.Data.SqlClient;
@@ -172,6 +170,11 @@ END",
     {
         public string LicenseKey { get; set; } = string.Empty;
         public string InstallId { get; set; } = string.Empty;
+        public string InstallationId { get; set; } = string.Empty;
+        public string ProductCode { get; set; } = "SelleRia";
+        public string ProductVersion { get; set; } = string.Empty;
+        public string MachineName { get; set; } = string.Empty;
+        public string MachineFingerprint { get; set; } = string.Empty;
     }
 
     private sealed class LicenseDeactivationResponse

@@ -8,119 +8,6 @@ namespace SelleRia.Console.Services;
 
 public sealed partial class SqlDashboardRepository : IDashboardRepository
 {
-    public async Task<(bool Success, string Message)> DeactivateLicenseAsync(CancellationToken cancellationToken = default)
-    {
-        await using var connection = new SqlConnection(_connectionString);
-        await connection.OpenAsync(cancellationToken);
-        // Ensures the table exists and holds a row before it is read, so the "no record" branch
-        // below is only reached if that call leaves the table empty.
-        await EnsureLicenseSchemaAndTrialAsync(connection, cancellationToken);
-
-        // The newest row (highest LicenseId) is treated as the current licence; a null LicenseType
-        // is inferred from IsTrial so older rows still classify.
-        const string selectSql = """
-SELECT TOP (1)
-    LicenseKey,
-    LicenseType = ISNULL(LicenseType, CASE WHEN IsTrial = 1 THEN N'Trial' ELSE N'Professional' END),
-    InstallId
-FROM dbo.License
-ORDER BY LicenseId DESC;
-""";
-
-        string currentLicenseKey;
-        string currentLicenseType;
-        string? installId;
-
-        await using (var selectCmd = new SqlCommand(selectSql, connection))
-        await using (var reader = await selectCmd.ExecuteReaderAsync(cancellationToken))
-        {
-            if (!await reader.ReadAsync(cancellationToken))
-            {
-                return (false, "No local license record was found.");
-            }
-
-            currentLicenseKey = GetString(reader, "LicenseKey");
-            currentLicenseType = GetString(reader, "LicenseType");
-            installId = GetString(reader, "InstallId");
-        }
-
-        // A blank key means nothing was activated; this is checked before the type so a keyless
-        // row never reaches the server.
-        if (string.IsNullOrWhiteSpace(currentLicenseKey))
-        {
-            return (false, "There is no activated license to deactivate.");
-        }
-
-        var isTrial = string.Equals(currentLicenseType, "Trial", StringComparison.OrdinalIgnoreCase);
-
-        if (isTrial)
-        {
-            return (false, "Trial licenses do not need to be deactivated.");
-        }
-
-        // The server identifies the activation by key plus install ID, so neither can be sent
-        // blank.
-        if (string.IsNullOrWhiteSpace(installId))
-        {
-            return (false, "The local installation ID is missing. License deactivation cannot continue.");
-        }
-
-        // Tell the licensing server first. The local revert only happens after the
-        // server confirms the deactivation.
-        var deactivationRequest = new LicenseDeactivationRequest
-        {
-            LicenseKey = currentLicenseKey.Trim(),
-            InstallId = installId.Trim()
-        };
-
-        try
-        {
-            using var httpClient = _licensingHttpFactory.CreateClient();
-            // The trailing slash is forced so the relative paths below append to the base path
-            // instead of replacing its last segment.
-            httpClient.BaseAddress = new Uri($"{_licensingApiBaseUrl.TrimEnd('/')}/");
-            httpClient.Timeout = TimeSpan.FromSeconds(30);
-
-            using var response = await httpClient.PostAsJsonAsync(
-                "api/license/deactivate",
-                deactivationRequest,
-                cancellationToken);
-
-            LicenseDeactivationResponse? result;
-
-            try
-            {
-                result = await response.Content.ReadFromJsonAsync<LicenseDeactivationResponse>(cancellationToken);
-            }
-            catch (System.Text.Json.JsonException)
-            {
-                result = null;
-            }
-
-            // A 2xx status alone is not enough: the body must parse and report Success. A server
-            // message is preferred over the generic HTTP status text.
-            if (!response.IsSuccessStatusCode || result is null || !result.Success)
-            {
-                return (false,
-                    result?.Message
-                    ?? $"License deactivation failed. Server returned HTTP {(int)response.StatusCode}.");
-            }
-        }
-        catch (HttpRequestException)
-        {
-            return (false, "Could not reach the SelleRia licensing server. Check internet connectivity and try again.");
-        }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            return (false, "The licensing server did not respond in time. Please try again.");
-        }
-
-        // Reached only after the server confirmed success, so a failed or unreachable server
-        // leaves the local paid licence untouched.
-        await DowngradeToTrialAsync(connection, cancellationToken);
-        return (true, "License deactivated successfully. SelleRia Console has reverted to Trial mode.");
-    }
-
     public async Task<(bool Success, string Message)> RegisterTrialAsync(
         string name,
         string? company,
@@ -168,7 +55,7 @@ ORDER BY LicenseId DESC;
 
         try
         {
-            using var httpClient = _licensingHttpFactory.CreateClient();
+            using var httpClient = _httpClientFactory.CreateClient();
             httpClient.BaseAddress = new Uri($"{_licensingApiBaseUrl.TrimEnd('/')}/");
             httpClient.Timeout = TimeSpan.FromSeconds(30);
 

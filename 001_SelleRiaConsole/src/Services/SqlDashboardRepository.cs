@@ -7,8 +7,32 @@ using Microsoft.Data.SqlClient;
 
 namespace SelleRia.Console.Services;
 
-public sealed partial class SqlDashboardRepository : IDashboardRepository
+public sealed partial class SqlDashboardRepository : IDashboardRepository, IAlertConfigurationService, ISqlConnectionManager
 {
+    /// <summary>
+    /// A licence whose MaxTargets is at or above this value has unlimited target capacity.
+    /// </summary>
+    private const int EnterpriseTargetLimit = 999999;
+    private const string ProductCode = "SelleRia";
+    /// <summary>
+    /// Deactivation leaves the licence key TRIAL-{token}: an already expired trial.
+    /// </summary>
+    private const string DefaultExpiredTrialToken = "EXPIRED";
+
+    private readonly string _connectionString;
+    private readonly string _licensingApiBaseUrl;
+    private readonly IHttpClientFactory _httpClientFactory;
+
+    public SqlDashboardRepository(IConfiguration configuration, IHttpClientFactory httpClientFactory)
+    {
+        _connectionString = configuration.GetConnectionString("DefaultConnection")
+            ?? throw new InvalidOperationException("No SQL connection string is configured. Add ConnectionStrings:DefaultConnection in appsettings.json.");
+        _licensingApiBaseUrl = configuration["Licensing:ApiBaseUrl"]
+            ?? throw new InvalidOperationException("No licensing server is configured. Add Licensing:ApiBaseUrl in appsettings.json.");
+        _httpClientFactory = httpClientFactory;
+    }
+
+    public string GetConnectionString() => _connectionString;
 
     public async Task<TargetRouteInformation?> GetTargetRouteInformationAsync(
         int targetEndpointId,
@@ -389,7 +413,7 @@ ORDER BY LicenseId DESC;";
 
         try
         {
-            var client = rw.CreateClient();
+            var client = _httpClientFactory.CreateClient();
             // TrimEnd plus a single trailing slash makes the relative "api/license/validate"
             // resolve under the configured base path; without the slash the last base segment
             // would be replaced.
@@ -447,6 +471,15 @@ WHERE LicenseId = (SELECT TOP (1) LicenseId FROM dbo.License ORDER BY LicenseId 
         await using var cmd = new SqlCommand(sql, connection);
         await cmd.ExecuteNonQueryAsync(cancellationToken);
     }
+
+    private static bool FingerprintsMatch(string storedFingerprint, string machineFingerprint) =>
+        string.Equals(storedFingerprint.Trim(), machineFingerprint.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Shows only the first and last four characters of a fingerprint.
+    /// </summary>
+    private static string MaskFingerprint(string fingerprint) =>
+        fingerprint.Length <= 8 ? new string('*', fingerprint.Length) : $"{fingerprint[..4]}...{fingerprint[^4..]}";
 
     public async Task<TrialRegistrationInfo> GetTrialRegistrationInfoAsync(CancellationToken cancellationToken = default)
     {

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using SelleRia.Console.Models;
 using SelleRia.Console.Services;
-using SelleRia.Shared.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 
@@ -14,7 +13,7 @@ public class IndexModel : PageModel
     private readonly IAlertSenderService _alertSenderService;
 
     [BindProperty]
-    public SelleRia.Shared.Models.AlertConfiguration Config { get; set; } = null!;
+    public SelleRia.Console.Models.AlertConfiguration Config { get; set; } = null!;
 
     /// <summary>
     /// TempData keeps the message across the RedirectToPage that ends each post past validation.

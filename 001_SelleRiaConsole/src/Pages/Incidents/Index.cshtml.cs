@@ -125,13 +125,12 @@ internal sealed class IncidentEvidenceSummary
              Contains(evt.EventSummary, "unreachable")));
 
     /// <summary>
-    /// Matches on category OR field name, so any event in the category qualifies even with a
-    /// different field. Only the first event whose summary parses is used; later changes are
-    /// ignored.
+    /// Matches events of both the category and the field. Only the first event whose summary parses
+    /// is used; later changes are ignored.
     /// </summary>
     private static ValueChange? FindChange(IEnumerable<IncidentEvent> events, string category, string field)
         => events
-            .Where(evt => TextEquals(evt.DiffCategory, category) || TextEquals(evt.FieldName, field))
+            .Where(evt => TextEquals(evt.DiffCategory, category) && TextEquals(evt.FieldName, field))
             .Select(evt => TryParseBaselineCurrent(evt.EventSummary))
             .FirstOrDefault(change => change is not null);
 
