@@ -2,13 +2,13 @@
 # Sets up the stand-in for SQL Server: installs and starts MariaDB when needed, creates the console's login,
 # recreates the databases dbo, config, dashboard and admin (one per T-SQL schema), and applies
 # 001_SelleRiaConsole/SQL/*.sql through the SQL Server stand-in (stubs/ApplySql).
-# Run as root on Debian; idempotent; needs no systemd and no input. Optional argument: another SQL folder.
+# Run as root on Debian; idempotent; needs no systemd and no input.
 set -euo pipefail
 
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 root="$(dirname "$here")"
 settings="$root/001_SelleRiaConsole/src/appsettings.json"
-sql_dir="${1:-$root/001_SelleRiaConsole/SQL}"
+sql_dir="$root/001_SelleRiaConsole/SQL"
 
 # --- MariaDB installed and running
 if ! dpkg -s mariadb-server >/dev/null 2>&1; then
@@ -34,24 +34,6 @@ if ! mariadb-admin ping --silent >/dev/null 2>&1; then
 fi
 
 # --- the console's connection string
-if [ ! -f "$settings" ]; then
-    echo "Writing $settings"
-    cat >"$settings" <<'JSON'
-{
-  "ConnectionStrings": {
-    "DefaultConnection": "Server=127.0.0.1;Database=SelleRia;User Id=selleria;Password=SelleRia-Local-2026;TrustServerCertificate=True"
-  },
-  "Logging": {
-    "LogLevel": {
-      "Default": "Information",
-      "Microsoft.AspNetCore": "Warning"
-    }
-  },
-  "AllowedHosts": "*"
-}
-JSON
-fi
-
 connection="$(grep -o '"DefaultConnection"[[:space:]]*:[[:space:]]*"[^"]*"' "$settings" | head -n 1 | sed 's/^[^:]*:[[:space:]]*"//; s/"$//')"
 if [ -z "$connection" ]; then
     echo "No ConnectionStrings:DefaultConnection in $settings." >&2
@@ -99,12 +81,8 @@ p="$(quote "$password")"
 } | mariadb -u root
 
 # --- the schema, through the stand-in
-if [ -d "$sql_dir" ]; then
-    echo "Applying $sql_dir/*.sql..."
-    dotnet run --project "$here/ApplySql/ApplySql.csproj" -- "$connection" "$sql_dir"
-else
-    echo "No folder $sql_dir: no schema applied."
-fi
+echo "Applying $sql_dir/*.sql..."
+dotnet run --project "$here/ApplySql/ApplySql.csproj" -- "$connection" "$sql_dir"
 
 echo "SQL Server stand-in ready: MariaDB on 127.0.0.1, login $user."
 
