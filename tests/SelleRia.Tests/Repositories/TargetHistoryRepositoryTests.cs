@@ -69,6 +69,7 @@ public sealed class TargetHistoryRepositoryTests(ConsoleFactory factory)
 
         var summary = await repository.GetStatusSummaryAsync();
         Assert.Equal((4, 1, 1, 1), (summary.TotalTargets, summary.Healthy, summary.Warning, summary.Critical));
+        Assert.Equal(3, await repository.GetActiveTargetCountAsync());
 
         // The worst row, as the pages pick it; an unchecked target still opens, an unknown id does not.
         Assert.Equal(s.ParisLast, (await repository.GetTargetAsync(s.Api))!.SnapshotRunId);
