@@ -29,6 +29,8 @@ public sealed class IncidentAssessmentTests
         "Traceroute|HopSummary|Baseline: a > * > c Current: a > b > d")]
     [InlineData("Route path changed", "Medium", "Medium (75%)", "One or more intermediate traceroute hops changed compared with the baseline.",
         "Traceroute|HopSummary|Baseline: a > b > c Current: a > x > c")]
+    [InlineData("Route path changed", "Medium", "Medium (75%)", "Hop count changed from 3 to 4.",
+        "Traceroute|HopSummary|Baseline: a > b > c Current: a > x > y > c", "Traceroute|HopCount|Baseline: 3 Current: 4")]
     [InlineData("Route path changed", "Medium", "Low (60%)", "One or more traceroute fields changed compared with the baseline.",
         "Route|NextHop|Route drift detected on the next hop")]
     [InlineData("Configuration or state drift", "Low", "Low (60%)", "No connectivity failure was detected from the incident evidence.",
