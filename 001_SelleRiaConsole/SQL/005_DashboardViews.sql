@@ -1,23 +1,21 @@
--- Current status: one row per active target per agent (SnapshotRun.AgentKey), from that agent's latest
--- run that checked the target; an active target no agent has checked yet gives one row with NULL run
--- fields and DashboardStatus 'Unknown'. Drift and failure figures cover that target from that agent's runs.
-CREATE VIEW dashboard.vw_CurrentTargetStatus
+-- One row per check: a run's connectivity result for one target, with that run's DNS, route and drift
+-- and the check's status: Critical on a failed connection, Warning on drift in the run or a DNS status
+-- other than Success, else OK. The check history and the current status both read it.
+CREATE VIEW dashboard.vw_TargetCheck
 AS
-SELECT s.*,
+SELECT c.*,
        CASE
-           WHEN s.SnapshotRunId IS NULL THEN 'Unknown'
-           WHEN s.TcpSucceeded = 0 THEN 'Critical'
-           WHEN s.DriftDetected = 1 OR s.DnsStatus <> 'Success' THEN 'Warning'
+           WHEN c.TcpSucceeded = 0 THEN 'Critical'
+           WHEN c.DriftDetected = 1 OR c.DnsStatus <> 'Success' THEN 'Warning'
            ELSE 'OK'
        END AS DashboardStatus
 FROM
 (
-    SELECT te.TargetEndpointId,
+    SELECT cr.ConnectivityResultId,
+           cr.TargetEndpointId,
            te.TargetName,
-           te.HostName,
-           te.PortNumber,
-           te.TargetRole,
            sp.ServerName,
+           sr.AgentKey,
            sr.AgentName,
            sr.AgentHost,
            sr.AgentLocation,
@@ -43,33 +41,66 @@ FROM
             ORDER BY r.RouteResultId DESC) AS NextHop,
            CAST(CASE WHEN EXISTS (SELECT 1 FROM dbo.DriftFinding df
                                   WHERE df.SnapshotRunId = cr.SnapshotRunId AND df.TargetEndpointId = cr.TargetEndpointId)
-                     THEN 1 ELSE 0 END AS bit) AS DriftDetected,
-           (SELECT COUNT(*) FROM dbo.DriftFinding df
-            INNER JOIN dbo.SnapshotRun dr ON dr.SnapshotRunId = df.SnapshotRunId
-            WHERE df.TargetEndpointId = te.TargetEndpointId AND dr.AgentKey = sr.AgentKey) AS DriftCount,
-           (SELECT MAX(df.CreatedUtc) FROM dbo.DriftFinding df
-            INNER JOIN dbo.SnapshotRun dr ON dr.SnapshotRunId = df.SnapshotRunId
-            WHERE df.TargetEndpointId = te.TargetEndpointId AND dr.AgentKey = sr.AgentKey) AS LastDriftUtc,
-           (SELECT MAX(f.CreatedUtc) FROM dbo.ConnectivityResult f
-            INNER JOIN dbo.SnapshotRun fr ON fr.SnapshotRunId = f.SnapshotRunId
-            WHERE f.TargetEndpointId = te.TargetEndpointId AND fr.AgentKey = sr.AgentKey AND f.TcpSucceeded = 0) AS LastFailureUtc,
-           (SELECT COUNT(*) FROM dbo.ConnectivityResult f
-            INNER JOIN dbo.SnapshotRun fr ON fr.SnapshotRunId = f.SnapshotRunId
-            WHERE f.TargetEndpointId = te.TargetEndpointId AND fr.AgentKey = sr.AgentKey AND f.TcpSucceeded = 0
-              AND f.CreatedUtc >= DATEADD(hour, -24, SYSUTCDATETIME())) AS FailureCount24h
-    FROM config.TargetEndpoint te
-    LEFT JOIN dbo.ConnectivityResult cr ON cr.TargetEndpointId = te.TargetEndpointId
-    LEFT JOIN dbo.SnapshotRun sr ON sr.SnapshotRunId = cr.SnapshotRunId
+                     THEN 1 ELSE 0 END AS bit) AS DriftDetected
+    FROM dbo.ConnectivityResult cr
+    INNER JOIN dbo.SnapshotRun sr ON sr.SnapshotRunId = cr.SnapshotRunId
+    INNER JOIN config.TargetEndpoint te ON te.TargetEndpointId = cr.TargetEndpointId
     LEFT JOIN dbo.ServerProfile sp ON sp.ServerProfileId = sr.ServerProfileId
-    WHERE te.IsActive = 1
-      -- The latest check of each agent: no later run of the same agent checked the target.
-      AND NOT EXISTS (SELECT 1 FROM dbo.ConnectivityResult later
-                      INNER JOIN dbo.SnapshotRun laterRun ON laterRun.SnapshotRunId = later.SnapshotRunId
-                      WHERE later.TargetEndpointId = te.TargetEndpointId
-                        AND laterRun.AgentKey = sr.AgentKey
-                        AND (laterRun.StartedUtc > sr.StartedUtc
-                             OR (laterRun.StartedUtc = sr.StartedUtc AND later.ConnectivityResultId > cr.ConnectivityResultId)))
-) s;
+) c;
+GO
+-- Current status: one row per active target per agent (SnapshotRun.AgentKey), its latest check; an
+-- active target no agent has checked yet gives one row with NULL run fields and DashboardStatus
+-- 'Unknown'. Drift and failure figures cover that target from that agent's runs.
+CREATE VIEW dashboard.vw_CurrentTargetStatus
+AS
+SELECT te.TargetEndpointId,
+       te.TargetName,
+       te.HostName,
+       te.PortNumber,
+       te.TargetRole,
+       c.ServerName,
+       c.AgentName,
+       c.AgentHost,
+       c.AgentLocation,
+       c.SnapshotRunId,
+       c.RunType,
+       c.OverallStatus,
+       c.StartedUtc,
+       c.CompletedUtc,
+       c.LastCheckUtc,
+       c.TcpSucceeded,
+       c.RemoteAddress,
+       c.SourceAddress,
+       c.LatencyMs,
+       c.ConnectivityError,
+       c.DnsStatus,
+       c.ResolvedAddresses,
+       c.NextHop,
+       c.DriftDetected,
+       (SELECT COUNT(*) FROM dbo.DriftFinding df
+        INNER JOIN dbo.SnapshotRun dr ON dr.SnapshotRunId = df.SnapshotRunId
+        WHERE df.TargetEndpointId = te.TargetEndpointId AND dr.AgentKey = c.AgentKey) AS DriftCount,
+       (SELECT MAX(df.CreatedUtc) FROM dbo.DriftFinding df
+        INNER JOIN dbo.SnapshotRun dr ON dr.SnapshotRunId = df.SnapshotRunId
+        WHERE df.TargetEndpointId = te.TargetEndpointId AND dr.AgentKey = c.AgentKey) AS LastDriftUtc,
+       (SELECT MAX(f.CreatedUtc) FROM dbo.ConnectivityResult f
+        INNER JOIN dbo.SnapshotRun fr ON fr.SnapshotRunId = f.SnapshotRunId
+        WHERE f.TargetEndpointId = te.TargetEndpointId AND fr.AgentKey = c.AgentKey AND f.TcpSucceeded = 0) AS LastFailureUtc,
+       (SELECT COUNT(*) FROM dbo.ConnectivityResult f
+        INNER JOIN dbo.SnapshotRun fr ON fr.SnapshotRunId = f.SnapshotRunId
+        WHERE f.TargetEndpointId = te.TargetEndpointId AND fr.AgentKey = c.AgentKey AND f.TcpSucceeded = 0
+          AND f.CreatedUtc >= DATEADD(hour, -24, SYSUTCDATETIME())) AS FailureCount24h,
+       ISNULL(c.DashboardStatus, 'Unknown') AS DashboardStatus
+FROM config.TargetEndpoint te
+LEFT JOIN dashboard.vw_TargetCheck c ON c.TargetEndpointId = te.TargetEndpointId
+WHERE te.IsActive = 1
+  -- The latest check of each agent: no later run of the same agent checked the target.
+  AND NOT EXISTS (SELECT 1 FROM dbo.ConnectivityResult later
+                  INNER JOIN dbo.SnapshotRun laterRun ON laterRun.SnapshotRunId = later.SnapshotRunId
+                  WHERE later.TargetEndpointId = te.TargetEndpointId
+                    AND laterRun.AgentKey = c.AgentKey
+                    AND (laterRun.StartedUtc > c.StartedUtc
+                         OR (laterRun.StartedUtc = c.StartedUtc AND later.ConnectivityResultId > c.ConnectivityResultId)));
 GO
 -- Counts of the current-status rows (one per target and agent).
 CREATE VIEW dashboard.vw_StatusSummary
