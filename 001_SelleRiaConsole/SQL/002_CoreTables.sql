@@ -10,7 +10,8 @@ CREATE TABLE dbo.License
     MaxTargets int NULL,
     IsTrial bit NOT NULL,
     IsActive bit NOT NULL,
-    CreatedAt datetime2(7) NOT NULL
+    CreatedAt datetime2(7) NOT NULL,
+    LicenseType nvarchar(50) NULL
 );
 
 CREATE TABLE dbo.LicenseUsed
