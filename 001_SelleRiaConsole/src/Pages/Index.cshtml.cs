@@ -132,10 +132,10 @@ public sealed class IndexModel(IDashboardRepository repository) : PageModel
     /// </summary>
     private static CurrentTargetStatus PickDrilldownPath(IEnumerable<CurrentTargetStatus> rows) =>
         rows
-            .OrderBy(t => t.DashboardStatus switch
+            .OrderBy(t => t.DashboardStatus?.ToUpperInvariant() switch
             {
-                "Critical" => 1,
-                "Warning" => 2,
+                "CRITICAL" => 1,
+                "WARNING" => 2,
                 "OK" => 3,
                 _ => 4
             })
@@ -148,7 +148,7 @@ public sealed class IndexModel(IDashboardRepository repository) : PageModel
     /// </summary>
     private static string AgentDisplay(CurrentTargetStatus target)
     {
-        return Clean(target.AgentLocation ?? target.AgentName ?? target.ServerName ?? target.AgentHost) ?? "Unknown Agent";
+        return Clean(target.AgentLocation) ?? Clean(target.AgentName) ?? Clean(target.ServerName) ?? Clean(target.AgentHost) ?? "Unknown Agent";
     }
 
     /// <summary>
@@ -156,7 +156,7 @@ public sealed class IndexModel(IDashboardRepository repository) : PageModel
     /// </summary>
     private static string AgentKey(CurrentTargetStatus target)
     {
-        return Clean(target.AgentName ?? target.AgentLocation ?? target.ServerName ?? target.AgentHost) ?? string.Empty;
+        return Clean(target.AgentName) ?? Clean(target.AgentLocation) ?? Clean(target.ServerName) ?? Clean(target.AgentHost) ?? string.Empty;
     }
 
     /// <summary>

@@ -78,13 +78,13 @@ public sealed class LoginModel(IUserRepository users, ILogger<LoginModel> logger
             user.UserName,
             user.RoleName);
 
-        // LocalRedirect throws if given a non-local URL, so a relative URI that is not local would
-        // fail here rather than redirect.
+        // LocalRedirect throws if given a non-local URL, so only a URL that Url.IsLocalUrl accepts is
+        // passed on; any other goes to the root.
         return LocalRedirect(IsSafeLocalUrl(ReturnUrl) ? ReturnUrl! : "/");
     }
 
-    private static bool IsSafeLocalUrl(string? url)
+    private bool IsSafeLocalUrl(string? url)
     {
-        return !string.IsNullOrWhiteSpace(url) && Uri.TryCreate(url, UriKind.Relative, out _);
+        return !string.IsNullOrWhiteSpace(url) && Url.IsLocalUrl(url);
     }
 }

@@ -82,10 +82,10 @@ public sealed class TargetDetailsModel : PageModel
 
         // All Agents (or selected agent has no row): return worst posture across agents.
         return rows
-            .OrderBy(t => t.DashboardStatus switch
+            .OrderBy(t => t.DashboardStatus?.ToUpperInvariant() switch
             {
-                "Critical" => 1,
-                "Warning" => 2,
+                "CRITICAL" => 1,
+                "WARNING" => 2,
                 "OK" => 3,
                 _ => 4
             })

@@ -259,9 +259,8 @@ ORDER BY LastHeartbeatUtc DESC;", connection))
                 summary.AlertServiceLastHeartbeatUtc = reader["LastHeartbeatUtc"] == DBNull.Value
                     ? null
                     : (DateTime?)reader["LastHeartbeatUtc"];
-                // A NULL Status comes back as DBNull, whose ToString is empty, so the "Unknown"
-                // fallback applies only when the column itself is absent from the row object.
-                summary.AlertServiceStatus = reader["Status"]?.ToString() ?? "Unknown";
+                // A NULL Status comes back as DBNull, which is not a string, so it shows as "Unknown".
+                summary.AlertServiceStatus = reader["Status"] as string ?? "Unknown";
             }
         }
 

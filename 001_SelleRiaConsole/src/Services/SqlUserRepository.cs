@@ -19,12 +19,12 @@ public sealed class SqlUserRepository : IUserRepository
     }
 
     /// <summary>
-    /// This lookup accepts one fewer name than the target repository, so a setup that only defines
-    /// SelleRia works for targets but fails here.
+    /// Accepts the same names as the target repository; the first name that is present wins.
     /// </summary>
     private string ConnectionString =>
         _configuration.GetConnectionString("DefaultConnection")
         ?? _configuration.GetConnectionString("NetBaselineDb")
+        ?? _configuration.GetConnectionString("SelleRia")
         ?? throw new InvalidOperationException("No SQL connection string is configured. Add ConnectionStrings:DefaultConnection in appsettings.json.");
 
     public async Task<AppUser?> ValidateLoginAsync(string userName, string password, CancellationToken cancellationToken = default)

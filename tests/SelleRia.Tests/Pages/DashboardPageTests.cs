@@ -41,6 +41,23 @@ public sealed class DashboardPageTests(ConsoleFactory factory)
         Assert.DoesNotContain("Orders DB", edgeB);
     }
 
+    [Fact]
+    public async Task AnAgentWithABlankNameIsFilteredByItsLocation()
+    {
+        await factory.ResetAsync();
+        var payroll = await PageData.AddTargetAsync(factory, "Payroll DB");
+        var runId = await PageData.AddCheckAsync(factory, payroll, "edge-c", tcpSucceeded: true);
+        await factory.ExecuteAsync("UPDATE dbo.SnapshotRun SET AgentName = N' ' WHERE SnapshotRunId = @runId;", new { runId });
+        var client = await factory.SignInAsync("Viewer");
+
+        var all = await client.GetStringAsync("/");
+        var edgeC = await client.GetStringAsync("/?Agent=edge-c%20site");
+
+        Assert.Contains("<option>edge-c site</option>", all);
+        Assert.Contains($"<a href=\"/TargetDetails?id={payroll}&amp;agent=edge-c%20site\">Payroll DB</a>", all);
+        Assert.Contains("<th>Total Targets</th><td>1</td>", edgeC);
+    }
+
     [Theory]
     [InlineData(2, 0, 0, "OK", "2 OK / 0 Failed")]
     [InlineData(1, 2, 0, "Warning", "1 OK / 2 Warning / 0 Failed")]

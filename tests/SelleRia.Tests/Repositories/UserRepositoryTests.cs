@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using SelleRia.Console.Services;
 
 namespace SelleRia.Tests.Repositories;
@@ -41,6 +42,19 @@ public sealed class UserRepositoryTests(ConsoleFactory factory)
         var second = Assert.Single(await users.GetUsersAsync(), u => u.UserName == "admin2");
         await users.UpdateUserAsync(second.AppUserId, second.DisplayName, "Admin", false, null, "tests");
         Assert.Equal(1, await users.GetActiveAdminCountAsync());
+    }
+
+    [Fact]
+    public async Task Users_SignInWhenOnlyTheSelleRiaConnectionStringIsConfigured()
+    {
+        await factory.ResetAsync();
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SelleRia"] = factory.ConnectionString })
+            .Build();
+
+        var admin = await new SqlUserRepository(configuration).ValidateLoginAsync("admin", "SelleRia-Admin-2026");
+
+        Assert.Equal("Admin", admin?.RoleName);
     }
 
     [Theory]
