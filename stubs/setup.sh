@@ -1,14 +1,14 @@
 #!/usr/bin/env bash
 # Sets up the stand-in for SQL Server: installs and starts MariaDB when needed, creates the console's login,
 # recreates the databases dbo, config, dashboard and admin (one per T-SQL schema), and applies
-# 001_SelleRiaConsole/SQL/*.sql through the SQL Server stand-in (stubs/ApplySql).
+# src/SelleRia.Console/SQL/*.sql through the SQL Server stand-in (stubs/ApplySql).
 # Run as root on Debian; idempotent; needs no systemd and no input.
 set -euo pipefail
 
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 root="$(dirname "$here")"
-settings="$root/001_SelleRiaConsole/src/appsettings.json"
-sql_dir="$root/001_SelleRiaConsole/SQL"
+settings="$root/src/SelleRia.Console/appsettings.json"
+sql_dir="$root/src/SelleRia.Console/SQL"
 
 # --- MariaDB installed and running
 if ! dpkg -s mariadb-server >/dev/null 2>&1; then
