@@ -1,5 +1,5 @@
-using global::SelleRia.Console.Models;
-using global::SelleRia.Console.Services;
+using SelleRia.Console.Models;
+using SelleRia.Console.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;

@@ -78,9 +78,8 @@ public sealed class IndexModel : PageModel
     public async Task<IActionResult> OnPostDeletePackageAsync(int agentUpdatePackageId, CancellationToken cancellationToken)
     {
         var result = await _repository.DeleteAgentUpdatePackageAsync(agentUpdatePackageId, cancellationToken);
-        // Item2 of the repository result is shown as the status text, whether the delete succeeded
-        // or not.
-        StatusMessage = result.Item2;
+        // The repository's message is shown as the status text, whether the delete succeeded or not.
+        StatusMessage = result.Message;
         return RedirectToPage();
     }
 
@@ -93,8 +92,7 @@ public sealed class IndexModel : PageModel
 
     public async Task<JsonResult> OnGetLatestAsync(CancellationToken cancellationToken)
     {
-        var package = await _repository.GetActiveAgentUpdatePackageAsync(cancellationToken);
-        return new JsonResult(package);
+        return new JsonResult(await _repository.GetActiveAgentUpdatePackageAsync(cancellationToken));
     }
 
     private async Task LoadAsync(CancellationToken cancellationToken)

@@ -46,8 +46,7 @@ public class IndexModel : PageModel
 
         // On failure the page re-renders with the posted values and validation errors instead of
         // redirecting.
-        var isValid = TryValidateModel(Config);
-        if (!isValid)
+        if (!TryValidateModel(Config))
         {
             return Page();
         }
@@ -61,8 +60,7 @@ public class IndexModel : PageModel
     {
         var connectionString = _connectionManager.GetConnectionString();
 
-        var isValid = TryValidateModel(Config);
-        if (!isValid)
+        if (!TryValidateModel(Config))
         {
             return Page();
         }

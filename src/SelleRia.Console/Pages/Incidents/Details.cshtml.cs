@@ -51,29 +51,14 @@ public sealed class DetailsModel(IDashboardRepository repository) : PageModel
     }
 }
 // Assessment value used by this page.
-// Purpose:pass page data or action input.
 public sealed class IncidentAssessment
 {
-    // Backing value `LikelyCause`.
-    // Purpose: store LikelyCause for this type and page flow.
     public string LikelyCause { get; init; } = string.Empty;
-    // Backing value `OperationalImpact`.
-    // Purpose:store OperationalImpact for this type and page flow.
     public string OperationalImpact { get; init; } = string.Empty;
-    // Backing value `Impact`.
-    // Purpose:store Impact for this type and page flow.
     public string Impact { get; init; } = string.Empty;
-    // Backing value `RecommendedAction`.
-    // Purpose: store RecommendedAction for this type and page flow.
     public string RecommendedAction { get; init; } = string.Empty;
-    // Backing value `Confidence`.
-    // Purpose: store Confidence for this type and page flow.
     public string Confidence { get; init; } = string.Empty;
-    // Backing value `Reasoning`.
-    // Purpose: store Reasoning for this type and page flow.
     public IReadOnlyList<string> Reasoning { get; init; } = Array.Empty<string>();
-    // Backing value `TechnicalFindings`.
-    // Purpose:store TechnicalFindings for this type and page flow.
     public IReadOnlyList<string> TechnicalFindings { get; init; } = Array.Empty<string>();
     // Shared fallback value.
     // Purpose:return a safe value when the real item is not available.
@@ -89,26 +74,13 @@ public sealed class IncidentAssessment
     };
 }
 // Supporting data for related activity assessment work.
-// Purpose:pass page data or action input.
 public sealed class RelatedActivityAssessment
 {
-    // Backing value `HasRelatedActivity`.
-    // Purpose:store HasRelatedActivity for this type and page flow.
     public bool HasRelatedActivity { get; init; }
-    // Backing value `Summary`.
-    // Purpose: store Summary for this type and page flow.
     public string Summary { get; init; } = string.Empty;
-    // Backing value `LikelyCommonCause`.
-    // Purpose:store LikelyCommonCause for this type and page flow.
     public string LikelyCommonCause { get; init; } = string.Empty;
-    // Backing value `CommonCauseConfidence`.
-    // Purpose:store CommonCauseConfidence for this type and page flow.
     public string CommonCauseConfidence { get; init; } = string.Empty;
-    // Backing value `RelatedIncidents`.
-    // Purpose:store RelatedIncidents for this type and page flow.
     public IReadOnlyList<Incident> RelatedIncidents { get; init; } = Array.Empty<Incident>();
-    // Backing value `AffectedTargets`.
-    // Purpose:store AffectedTargets for this type and page flow.
     public IReadOnlyList<Incident> AffectedTargets { get; init; } = Array.Empty<Incident>();
     // Shared fallback value.
     // Purpose:return a safe value when the real item is not available.
@@ -146,7 +118,7 @@ internal static class RelatedActivityAnalyzer
             return RelatedActivityAssessment.Empty;
         }
         // Keeps one incident per target, matching names after trimming and ignoring case, and
-        // picks the one closest in time. At most 8 targets are kept, so uniqueCount and the
+        // picks the one closest in time. At most 8 targets are kept, so uniqueTargetCount and the
         // summary never exceed 8.
         var affectedTargets = incidents
             .GroupBy(x => NormalizeTargetName(x.TargetName), StringComparer.OrdinalIgnoreCase)
@@ -160,8 +132,8 @@ internal static class RelatedActivityAnalyzer
             .ToList();
         // This spread covers every related incident, not just the 8 kept targets. The summary
         // rounds it up and shows at least 1, so 2.3 minutes reads as 3.
-        var maxDistance = incidents.Select(x => Math.Abs((x.FirstDetectedUtc - details.Incident.FirstDetectedUtc).TotalMinutes)).DefaultIfEmpty(0).Max();
-        var uniqueCount = affectedTargets.Count;
+        var maxDistanceMinutes = incidents.Select(x => Math.Abs((x.FirstDetectedUtc - details.Incident.FirstDetectedUtc).TotalMinutes)).DefaultIfEmpty(0).Max();
+        var uniqueTargetCount = affectedTargets.Count;
         // All keyword counts are case-insensitive substring matches. A null summary or name never
         // counts.
         var routeCount = incidents.Count(x => Contains(x.AssessmentSummary, "route path") || Contains(x.AssessmentSummary, "route"));
@@ -170,14 +142,14 @@ internal static class RelatedActivityAnalyzer
         var externalCount = incidents.Count(x => Contains(x.TargetName, "External") || Contains(x.TargetName, "http") || Contains(x.TargetName, "DNS") || Contains(x.TargetName, "API"));
         // Blank agent names are ignored. If every name is blank the count is 0, which still counts
         // as the same agent.
-        var distinctAgents = incidents.Select(x => NormalizeNullable(x.AgentName)).Where(x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-        var sameAgent = distinctAgents <= 1;
-        var likelyCommonCause = BuildLikelyCommonCause(uniqueCount, routeCount, dnsCount, dnsRouteCount, externalCount, sameAgent);
-        var commonCauseConfidence = BuildCommonCauseConfidence(uniqueCount, routeCount, dnsCount, externalCount, sameAgent);
+        var distinctAgentCount = incidents.Select(x => NormalizeNullable(x.AgentName)).Where(x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+        var sameAgent = distinctAgentCount <= 1;
+        var likelyCommonCause = BuildLikelyCommonCause(uniqueTargetCount, routeCount, dnsCount, dnsRouteCount, externalCount, sameAgent);
+        var commonCauseConfidence = BuildCommonCauseConfidence(uniqueTargetCount, routeCount, dnsCount, externalCount, sameAgent);
         return new RelatedActivityAssessment
         {
             HasRelatedActivity = true,
-            Summary = $"{uniqueCount} related target{(uniqueCount == 1 ? string.Empty : "s")} detected within {Math.Max(1, (int)Math.Ceiling(maxDistance))} minutes of this incident.",
+            Summary = $"{uniqueTargetCount} related target{(uniqueTargetCount == 1 ? string.Empty : "s")} detected within {Math.Max(1, (int)Math.Ceiling(maxDistanceMinutes))} minutes of this incident.",
             LikelyCommonCause = likelyCommonCause,
             CommonCauseConfidence = commonCauseConfidence,
             RelatedIncidents = incidents,

@@ -32,15 +32,15 @@ internal sealed class IncidentEvidenceSummary
     {
         var events = details.Events.ToList();
         var dnsChange = FindChange(events, "DNS", "ResolvedAddresses");
-        var traceHops = FindChange(events, "Traceroute", "HopSummary");
-        var hopCount = FindChange(events, "Traceroute", "HopCount");
+        var hopSummaryChange = FindChange(events, "Traceroute", "HopSummary");
+        var hopCountChange = FindChange(events, "Traceroute", "HopCount");
         // Hop comparison runs only on the first parsed HopSummary change; when none parses, the
         // comparison stays Empty, so HasComparableRoute and OnlyFinalHopChanged are both false.
-        var hopComparison = traceHops is null ? HopComparison.Empty : CompareHopSummary(traceHops.Baseline, traceHops.Current);
+        var hopComparison = hopSummaryChange is null ? HopComparison.Empty : CompareHopSummary(hopSummaryChange.Baseline, hopSummaryChange.Current);
         // Any Traceroute-category event or "Route drift" summary counts as a route change even
         // when no Baseline/Current values parsed, so HasRoutePathChange can be true while
         // HopComparison is Empty.
-        var routeChanged = traceHops is not null || hopCount is not null || events.Any(evt =>
+        var routeChanged = hopSummaryChange is not null || hopCountChange is not null || events.Any(evt =>
             TextEquals(evt.DiffCategory, "Traceroute") ||
             Contains(evt.EventSummary, "Route drift"));
         var targetRespondedEvidence = events.Any(evt =>
@@ -59,14 +59,14 @@ internal sealed class IncidentEvidenceSummary
             HasConnectivityFailure = DetectConnectivityFailure(events),
             HasDnsChange = dnsChange is not null,
             HasRoutePathChange = routeChanged,
-            HasHopCountChange = hopCount is not null,
+            HasHopCountChange = hopCountChange is not null,
             HasComparableRoute = hopComparison.HasComparableRoutes,
             OnlyFinalHopChanged = hopComparison.OnlyFinalHopChanged,
             RouteChangedBeyondDestination = hopComparison is { HasComparableRoutes: true, OnlyFinalHopChanged: false },
             HasTargetResponseEvidence = targetRespondedEvidence,
             TargetResponded = targetResponded,
             DnsChange = dnsChange,
-            HopCountChange = hopCount,
+            HopCountChange = hopCountChange,
             HopComparison = hopComparison,
             TechnicalFindings = BuildTechnicalFindings(events)
         };
@@ -289,16 +289,14 @@ public sealed class HistoryModel : PageModel
     {
         // Count and page are fetched with the same filters so TotalPages matches the rows shown;
         // the third filter is always passed as null.
-        var count = await _repository.GetIncidentHistoryCountAsync(Status, Severity, null, AgentName, IncidentType, cancellationToken);
-        TotalCount = count;
-        var incidents = await _repository.GetIncidentHistoryPageAsync(Status, Severity, null, AgentName, IncidentType, PageNumber, PageSize, cancellationToken);
-        Incidents = incidents;
+        TotalCount = await _repository.GetIncidentHistoryCountAsync(Status, Severity, null, AgentName, IncidentType, cancellationToken);
+        Incidents = await _repository.GetIncidentHistoryPageAsync(Status, Severity, null, AgentName, IncidentType, PageNumber, PageSize, cancellationToken);
     }
     /// <summary>
     /// Never below 1, so an empty result still reports one page. 101 incidents at 50 per page gives
     /// 3.
     /// </summary>
-    public int TotalPages { get { var value = TotalCount / (double)PageSize; return Math.Max(1, (int)Math.Ceiling(value)); } }
+    public int TotalPages { get { return Math.Max(1, (int)Math.Ceiling(TotalCount / (double)PageSize)); } }
 }
 
 
