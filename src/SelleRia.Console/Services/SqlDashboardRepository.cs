@@ -200,10 +200,10 @@ public sealed partial class SqlDashboardRepository : IDashboardRepository, IAler
         // AlertsSentToday counts alerts whose batch or standalone send completed
         // today. Day boundaries use the server's local timezone so the value
         // matches what the operator sees on their wall clock.
-        var localDayStart = DateTime.Today.ToUniversalTime();
+        var localDayStartUtc = DateTime.Today.ToUniversalTime();
         // Computing the end from local tomorrow rather than start plus 24 hours keeps the window
         // correct on daylight-saving days of 23 or 25 hours.
-        var localDayEnd = DateTime.Today.AddDays(1).ToUniversalTime();
+        var localDayEndUtc = DateTime.Today.AddDays(1).ToUniversalTime();
 
         // Alerts sharing an EmailBatchId count once; rows without a batch are keyed by their own
         // AlertEventId with a LEGACY- prefix so they never collide with a batch GUID. EmailSentUtc
@@ -227,8 +227,8 @@ SELECT
     MAX(CASE WHEN IsSuccess = 1 THEN COALESCE(EmailSentUtc, CreatedUtc) ELSE NULL END) AS LastAlertSentUtc
 FROM dbo.AlertEvent;", connection))
         {
-            cmd.Parameters.Add("@LocalDayStartUtc", SqlDbType.DateTime2).Value = localDayStart;
-            cmd.Parameters.Add("@LocalDayEndUtc", SqlDbType.DateTime2).Value = localDayEnd;
+            cmd.Parameters.Add("@LocalDayStartUtc", SqlDbType.DateTime2).Value = localDayStartUtc;
+            cmd.Parameters.Add("@LocalDayEndUtc", SqlDbType.DateTime2).Value = localDayEndUtc;
 
             await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
             if (await reader.ReadAsync(cancellationToken))

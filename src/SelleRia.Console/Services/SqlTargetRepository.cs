@@ -59,7 +59,7 @@ public sealed class SqlTargetRepository : ITargetRepository
         const string sql = "admin.usp_UpsertTargetEndpoint";
         // Values are trimmed here to match the trimmed lengths checked in ValidateTargetFields. A
         // blank role becomes NULL rather than an empty string.
-        var p = new
+        var parameters = new
         {
             TargetName = targetName.Trim(),
             HostName = hostName.Trim(),
@@ -68,7 +68,7 @@ public sealed class SqlTargetRepository : ITargetRepository
             IsActive = isActive
         };
 
-        await connection.ExecuteAsync(new CommandDefinition(sql, p, commandType: System.Data.CommandType.StoredProcedure, cancellationToken: cancellationToken));
+        await connection.ExecuteAsync(new CommandDefinition(sql, parameters, commandType: System.Data.CommandType.StoredProcedure, cancellationToken: cancellationToken));
     }
 
     private static void ValidateTargetFields(string targetName, string hostName, int portNumber)

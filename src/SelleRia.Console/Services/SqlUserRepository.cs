@@ -111,7 +111,7 @@ public sealed class SqlUserRepository : IUserRepository
             """;
 
         // Any role string other than a case-insensitive "Admin" is stored as Viewer.
-        var p = new
+        var parameters = new
         {
             UserName = userName.Trim(),
             DisplayName = displayName.Trim(),
@@ -121,7 +121,7 @@ public sealed class SqlUserRepository : IUserRepository
             CreatedBy = createdBy
         };
 
-        await connection.ExecuteAsync(new CommandDefinition(sql, p, cancellationToken: cancellationToken));
+        await connection.ExecuteAsync(new CommandDefinition(sql, parameters, cancellationToken: cancellationToken));
     }
 
     public async Task UpdateUserAsync(
