@@ -85,18 +85,18 @@ public static class RouteDriftComparer
 
     public static bool IsTransientIntermediateHopVariation(string? baselineText, string? currentText)
     {
-        var route = Compare(baselineText, currentText);
+        var comparison = Compare(baselineText, currentText);
 
-        if (route is null || route.ChangedCount != 1 || route.OnlyFinalHopChanged || route.FirstChangedHop is null)
+        if (comparison is null || comparison.ChangedCount != 1 || comparison.OnlyFinalHopChanged || comparison.FirstChangedHop is null)
         {
             return false;
         }
 
-        var baseline = route.BaselineHops
+        var baseline = comparison.BaselineHops
             .Where(x => !IsPlaceholderHop(x))
             .ToList();
 
-        var current = route.CurrentHops
+        var current = comparison.CurrentHops
             .Where(x => !IsPlaceholderHop(x))
             .ToList();
 
@@ -227,12 +227,12 @@ public static class RouteDriftComparer
         IReadOnlyList<string> currentHops)
     {
         var baseline = baselineHops
-            .Select((Value, Index) => new RouteHopToken(Value, Index))
+            .Select((value, index) => new RouteHopToken(value, index))
             .Where(x => !IsPlaceholderHop(x.Value))
             .ToList();
 
         var current = currentHops
-            .Select((Value, Index) => new RouteHopToken(Value, Index))
+            .Select((value, index) => new RouteHopToken(value, index))
             .Where(x => !IsPlaceholderHop(x.Value))
             .ToList();
 
