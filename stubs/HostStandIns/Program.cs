@@ -9,8 +9,8 @@ internal static class Program
     {
         var settings = StandIns.Settings;
         await using var running = await StandIns.StartAsync(settings);
-        System.Console.WriteLine($"SMTP stand-in on 127.0.0.1:{settings.Smtp.Port} (STARTTLS, user {settings.Smtp.UserName}), messages in {settings.Smtp.MessageFolder}");
-        System.Console.WriteLine($"Licensing stand-in on http://127.0.0.1:{settings.Licensing.Port} (refuses every request)");
+        Console.WriteLine($"SMTP stand-in on 127.0.0.1:{settings.Smtp.Port} (STARTTLS, user {settings.Smtp.UserName}), messages in {settings.Smtp.MessageFolder}");
+        Console.WriteLine($"Licensing stand-in on http://127.0.0.1:{settings.Licensing.Port} (refuses every request)");
 
         var stop = new TaskCompletionSource();
         using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; stop.TrySetResult(); });

@@ -149,9 +149,9 @@ public sealed class SqlCommand : DbCommand
         }
 
         var defaults = new Dictionary<string, List<Node>>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (parameterName, value) in procedure.Parameters.Where(p => !Parameters.Contains(p.Name)))
+        foreach (var (parameterName, defaultValue) in procedure.Parameters.Where(p => !Parameters.Contains(p.Name)))
         {
-            defaults[parameterName] = value
+            defaults[parameterName] = defaultValue
                 ?? throw new SqlException($"Procedure or function '{procedure.Name}' expects parameter '@{parameterName}', which was not supplied.", 201);
         }
 

@@ -199,8 +199,8 @@ internal sealed class TSqlTranslator
                 throw new NotSupportedException("DELETE ... FROM ... FROM is not supported; use a subquery in WHERE.");
             case "DELETE" when !n.Any(x => IsWord(x, "FROM")):
                 // T-SQL's "DELETE dbo.T WHERE ..." (and DELETE TOP (n) dbo.T): MariaDB wants FROM.
-                var table = IsWord(At(n, 1), "TOP") ? 3 : 1;
-                return Seq([.. n.Take(table), new Token(TokenKind.Word, "FROM"), .. n.Skip(table)]);
+                var tableIndex = IsWord(At(n, 1), "TOP") ? 3 : 1;
+                return Seq([.. n.Take(tableIndex), new Token(TokenKind.Word, "FROM"), .. n.Skip(tableIndex)]);
             default:
                 return Seq(n);
         }
@@ -733,11 +733,11 @@ internal sealed class TSqlTranslator
     // CREATE [UNIQUE] [NONCLUSTERED] INDEX IX ON t (columns): INCLUDE and WITH options are dropped.
     private string CreateIndex(List<Node> n)
     {
-        var on = n.FindIndex(x => IsWord(x, "ON"));
-        var columns = on < 0 ? -1 : n.FindIndex(on, x => x is Group);
-        if (columns < 0) throw new NotSupportedException("CREATE INDEX needs ON table (columns).");
-        if (n.Skip(columns).Any(x => IsWord(x, "WHERE"))) throw new NotSupportedException("Filtered indexes are not supported.");
-        return Seq(n.GetRange(0, columns + 1));
+        var onIndex = n.FindIndex(x => IsWord(x, "ON"));
+        var columnsIndex = onIndex < 0 ? -1 : n.FindIndex(onIndex, x => x is Group);
+        if (columnsIndex < 0) throw new NotSupportedException("CREATE INDEX needs ON table (columns).");
+        if (n.Skip(columnsIndex).Any(x => IsWord(x, "WHERE"))) throw new NotSupportedException("Filtered indexes are not supported.");
+        return Seq(n.GetRange(0, columnsIndex + 1));
     }
 
     private static bool IsTableConstraint(List<Node> element) =>

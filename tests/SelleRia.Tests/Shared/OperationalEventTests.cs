@@ -1,6 +1,5 @@
 using SelleRia.Shared.OperationalEvents;
 using SelleRia.Shared.RouteDrift;
-using Xunit;
 
 namespace SelleRia.Tests.Shared;
 

@@ -1,5 +1,4 @@
 using SelleRia.Shared.RouteDrift;
-using Xunit;
 
 namespace SelleRia.Tests.Shared;
 
